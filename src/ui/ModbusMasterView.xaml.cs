@@ -178,6 +178,7 @@ namespace CommStudio.Ui
             if (f == ModbusFunc.WriteSingleReg)
             {
                 payload = new byte[0];
+                count = (ushort)ParseU(val, 0); // 功能6 的数量字段即寄存器值
                 return true;
             }
             if (f == ModbusFunc.WriteMultipleCoils)
@@ -194,6 +195,7 @@ namespace CommStudio.Ui
                 byte[] packed = new byte[(bits.Count + 7) / 8];
                 for (int i = 0; i < bits.Count; i++) if (bits[i]) packed[i >> 3] |= (byte)(1 << (i & 7));
                 payload = packed;
+                count = (ushort)bits.Count;
                 return true;
             }
             // 16 / 23：逗号分隔的寄存器值（16 位）

@@ -165,7 +165,7 @@ namespace CommStudio.Ui
 
             Cfg.Host = TxtHost.Text;
             Cfg.Port = ParseInt(TxtPort.Text, Cfg.Port);
-            Cfg.LocalPort = ParseInt(TxtLocalPort.Text, Cfg.LocalPort);
+            Cfg.LocalPort = ParseInt(Cfg.Kind == "Udp" ? TxtUdpLocal.Text : TxtLocalPort.Text, Cfg.LocalPort);
             Cfg.AutoReconnect = ChkAutoRe.IsChecked == true;
             Cfg.ListenPort = ParseInt(TxtListen.Text, Cfg.ListenPort);
             Cfg.RemoteHost = TxtUdpRemote.Text;

@@ -2,6 +2,20 @@ using System.Collections.Generic;
 
 namespace CommStudio.Core
 {
+    /// <summary>校验算法种类（模板里按数字保存，None 在首位）</summary>
+    public enum CheckKind
+    {
+        None,
+        Sum8,
+        Sum16,
+        Xor8,
+        Xor16,
+        Lrc8,
+        Crc8,
+        Crc16,
+        Crc32
+    }
+
     /// <summary>校验算法工厂：统一列出「无/累加和/异或/LRC/CRC」等可选项，
     /// CRC 项来自内置预设与用户自定义，结果字节序由 BigEndian 控制。</summary>
     public static class CheckFactory

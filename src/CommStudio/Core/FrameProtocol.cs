@@ -4,6 +4,18 @@ using System.Globalization;
 
 namespace CommStudio.Core
 {
+    /// <summary>字段种类（顺序即设计器下拉的顺序，模板里按数字保存）</summary>
+    public enum FieldKind
+    {
+        Const,
+        Length,
+        Cmd,
+        Addr,
+        Seq,
+        Data,
+        Check
+    }
+
     /// <summary>
     /// 任意协议模拟：一种总帧「形状」= 按顺序排列的若干字段。
     /// 帧头/长度/命令字/地址/序号/数据/校验 都是它的不同写法，自由组合可以拼出任何报文。
