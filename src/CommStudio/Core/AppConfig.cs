@@ -93,6 +93,7 @@ namespace CommStudio.Core
 			{
 				if (!File.Exists(FilePath))
 				{
+					appConfig.Templates.Add(FrameTemplate.Sample());
 					return appConfig;
 				}
 				JVal jVal = JVal.Parse(File.ReadAllText(FilePath, Encoding.UTF8));

@@ -261,7 +261,7 @@ namespace CommStudio.Core
             FrameTemplate t = new FrameTemplate();
             t.Name = "示例: 头+长度+命令+数据+CRC16";
             FrameField head = new FrameField { Name = "帧头", Kind = FieldKind.Const, ConstHex = "EB 90" };
-            FrameField len = new FrameField { Name = "长度", Kind = FieldKind.Length, Size = 1, LengthAdjust = -3 };
+            FrameField len = new FrameField { Name = "长度", Kind = FieldKind.Length, Size = 1, LengthAdjust = 3 };
             FrameField cmd = new FrameField { Name = "命令", Kind = FieldKind.Cmd, Size = 1, BigEndian = true };
             FrameField data = new FrameField { Name = "数据", Kind = FieldKind.Data, DataVariable = true };
             FrameField chk = new FrameField { Name = "CRC16", Kind = FieldKind.Check };

@@ -32,23 +32,37 @@ namespace CommStudio.Core
         public byte[] Handle(byte id, byte[] pdu)
         {
             if (pdu == null || pdu.Length == 0) return null;
+            byte[] r = Answer(pdu);
+            string line;
+            if ((r[0] & 0x80) != 0)
+                line = "功能 " + pdu[0].ToString("D2", CultureInfo.InvariantCulture) + " 回异常 "
+                    + r[1].ToString("D2", CultureInfo.InvariantCulture) + " " + ModbusPdu.ExceptionName(r[1]);
+            else
+                line = ModbusFunc.Name(pdu[0]) + "  地址 " + ByteUtil.ReadUInt16(pdu, 1, true).ToString(CultureInfo.InvariantCulture)
+                    + (pdu[0] == ModbusFunc.WriteSingleCoil || pdu[0] == ModbusFunc.WriteSingleReg ? "  值 " : "  数量 ")
+                    + ByteUtil.ReadUInt16(pdu, 3, true).ToString(CultureInfo.InvariantCulture);
+            Action<string> h = OnLog;
+            if (h != null) h("从站 " + id.ToString(CultureInfo.InvariantCulture) + "  " + line);
+            return r;
+        }
+
+        private byte[] Answer(byte[] pdu)
+        {
             byte f = pdu[0];
             if (f != ModbusFunc.ReadCoils && f != ModbusFunc.ReadDiscrete && f != ModbusFunc.ReadHolding && f != ModbusFunc.ReadInput
                 && f != ModbusFunc.WriteSingleCoil && f != ModbusFunc.WriteSingleReg && f != ModbusFunc.WriteMultipleCoils
                 && f != ModbusFunc.WriteMultipleRegs && f != ModbusFunc.ReadWriteMultiple)
-                return Fail(id, f, 1);
-            if (pdu.Length < (f == ModbusFunc.ReadWriteMultiple ? 10 : 5)) return Fail(id, f, 3);
+                return Fail(f, 1);
+            if (pdu.Length < (f == ModbusFunc.ReadWriteMultiple ? 10 : 5)) return Fail(f, 3);
             int addr = ByteUtil.ReadUInt16(pdu, 1, true);
             int qty = ByteUtil.ReadUInt16(pdu, 3, true);
-            Log(id, ModbusFunc.Name(f) + "  地址 " + addr.ToString(CultureInfo.InvariantCulture)
-                + (f == ModbusFunc.WriteSingleCoil || f == ModbusFunc.WriteSingleReg ? "  值 " : "  数量 ") + qty.ToString(CultureInfo.InvariantCulture));
             switch (f)
             {
                 case ModbusFunc.ReadCoils:
                 case ModbusFunc.ReadDiscrete:
                 {
-                    if (qty < 1 || qty > 2000) return Fail(id, f, 3);
-                    if (addr + qty > Size) return Fail(id, f, 2);
+                    if (qty < 1 || qty > 2000) return Fail(f, 3);
+                    if (addr + qty > Size) return Fail(f, 2);
                     bool[] src = f == ModbusFunc.ReadCoils ? _coils : _discrete;
                     byte[] r = new byte[2 + (qty + 7) / 8];
                     r[0] = f;
@@ -60,13 +74,13 @@ namespace CommStudio.Core
                 case ModbusFunc.ReadHolding:
                 case ModbusFunc.ReadInput:
                 {
-                    if (qty < 1 || qty > 125) return Fail(id, f, 3);
-                    if (addr + qty > Size) return Fail(id, f, 2);
+                    if (qty < 1 || qty > 125) return Fail(f, 3);
+                    if (addr + qty > Size) return Fail(f, 2);
                     return ReadRegs(f, f == ModbusFunc.ReadHolding ? _holding : _input, addr, qty);
                 }
                 case ModbusFunc.WriteSingleCoil:
                 {
-                    if (qty != 0xFF00 && qty != 0x0000) return Fail(id, f, 3);
+                    if (qty != 0xFF00 && qty != 0x0000) return Fail(f, 3);
                     _coils[addr] = qty == 0xFF00;
                     return Echo(pdu);
                 }
@@ -77,16 +91,16 @@ namespace CommStudio.Core
                 }
                 case ModbusFunc.WriteMultipleCoils:
                 {
-                    if (qty < 1 || qty > 1968 || pdu.Length < 6 || pdu[5] != (qty + 7) / 8 || pdu.Length < 6 + pdu[5]) return Fail(id, f, 3);
-                    if (addr + qty > Size) return Fail(id, f, 2);
+                    if (qty < 1 || qty > 1968 || pdu.Length < 6 || pdu[5] != (qty + 7) / 8 || pdu.Length < 6 + pdu[5]) return Fail(f, 3);
+                    if (addr + qty > Size) return Fail(f, 2);
                     for (int i = 0; i < qty; i++)
                         _coils[addr + i] = ((pdu[6 + i / 8] >> (i % 8)) & 1) != 0;
                     return Echo(pdu);
                 }
                 case ModbusFunc.WriteMultipleRegs:
                 {
-                    if (qty < 1 || qty > 123 || pdu.Length < 6 || pdu[5] != qty * 2 || pdu.Length < 6 + pdu[5]) return Fail(id, f, 3);
-                    if (addr + qty > Size) return Fail(id, f, 2);
+                    if (qty < 1 || qty > 123 || pdu.Length < 6 || pdu[5] != qty * 2 || pdu.Length < 6 + pdu[5]) return Fail(f, 3);
+                    if (addr + qty > Size) return Fail(f, 2);
                     WriteRegs(pdu, 6, addr, qty);
                     return Echo(pdu);
                 }
@@ -95,8 +109,8 @@ namespace CommStudio.Core
                     // 23：先写后读
                     int waddr = ByteUtil.ReadUInt16(pdu, 5, true);
                     int wqty = ByteUtil.ReadUInt16(pdu, 7, true);
-                    if (qty < 1 || qty > 125 || wqty < 1 || wqty > 121 || pdu[9] != wqty * 2 || pdu.Length < 10 + pdu[9]) return Fail(id, f, 3);
-                    if (addr + qty > Size || waddr + wqty > Size) return Fail(id, f, 2);
+                    if (qty < 1 || qty > 125 || wqty < 1 || wqty > 121 || pdu[9] != wqty * 2 || pdu.Length < 10 + pdu[9]) return Fail(f, 3);
+                    if (addr + qty > Size || waddr + wqty > Size) return Fail(f, 2);
                     WriteRegs(pdu, 10, waddr, wqty);
                     return ReadRegs(f, _holding, addr, qty);
                 }
@@ -125,20 +139,12 @@ namespace CommStudio.Core
             return r;
         }
 
-        private byte[] Fail(byte id, byte f, byte code)
+        private static byte[] Fail(byte f, byte code)
         {
-            Log(id, "功能 " + f.ToString("D2", CultureInfo.InvariantCulture) + " 回异常 "
-                + code.ToString("D2", CultureInfo.InvariantCulture) + " " + ModbusPdu.ExceptionName(code));
             byte[] r = new byte[2];
             r[0] = (byte)(f | 0x80);
             r[1] = code;
             return r;
-        }
-
-        private void Log(byte id, string line)
-        {
-            Action<string> h = OnLog;
-            if (h != null) h("从站 " + id.ToString(CultureInfo.InvariantCulture) + "  " + line);
         }
     }
 }
