@@ -32,7 +32,7 @@ namespace CommStudio.Tests
         }
 
         [Fact]
-        public void 组帧_序号留空自增_解析回各字段()
+        public void Encode_SeqCountsUp_DecodeReadsFieldsBack()
         {
             var t = Tpl();
             // 同 FrameView.GatherValues：常量与校验字段不进字典
@@ -54,7 +54,7 @@ namespace CommStudio.Tests
         }
 
         [Fact]
-        public void 默认示例模板_组帧后能解析回来()
+        public void SampleTemplate_EncodedFrameDecodes()
         {
             // 报文页「组帧」：Encode 后立即 Decode 展示；长度字段 = 命令+数据+CRC16 = 5
             FrameTemplate t = FrameTemplate.Sample();
@@ -68,7 +68,7 @@ namespace CommStudio.Tests
         }
 
         [Fact]
-        public void 无长度字段_数据区由尾部定长部分反推()
+        public void NoLengthField_DataSizeFromTrailingFixedFields()
         {
             var t = new FrameTemplate();
             t.Fields.Add(new FrameField { Name = "头", Kind = FieldKind.Const, ConstHex = "7E" });
@@ -91,7 +91,7 @@ namespace CommStudio.Tests
         [InlineData("AA", "数据太短")]
         [InlineData("AA 55 00 09 10 00 00 01", "数据区需要 8 字节")]
         [InlineData("AA 55 00 00 10 00 00 00", "为负")]
-        public void 解析_各类错误被报出(string hex, string err)
+        public void Decode_ReportsErrors(string hex, string err)
         {
             FrameParseResult r = FrameCodec.Decode(Tpl(), ByteUtil.ParseHex(hex));
             Assert.False(r.Ok);
@@ -102,7 +102,7 @@ namespace CommStudio.Tests
         [InlineData("01 02 03", "1", "定长 2 字节，实际 3")]
         [InlineData("01 0G", "1", "实际 0")]
         [InlineData("01 02", "zz", "不是合法数字")]
-        public void 组帧_定长数据不符或命令非数字时报错(string data, string cmd, string err)
+        public void Encode_WrongFixedDataOrBadNumber_Fails(string data, string cmd, string err)
         {
             var t = new FrameTemplate();
             t.Fields.Add(new FrameField { Name = "命令", Kind = FieldKind.Cmd });
@@ -139,7 +139,7 @@ namespace CommStudio.Tests
         [InlineData("CRC-32D(BASE91)", 0x87315576UL)]
         [InlineData("CRC-32/AUTOSAR", 0x1697D06AUL)]
         [InlineData("CRC-32/Q(AIXM)", 0x3010BF7FUL)]
-        public void 预置算法_自检值与标准一致(string name, ulong check)
+        public void Presets_MatchStandardCheckValues(string name, ulong check)
         {
             // 同 RunSelfCheck：直接遍历预置表，比对 Expected
             CrcSpec s = CrcPresets.All.First(p => p.Name == name);
@@ -155,7 +155,7 @@ namespace CommStudio.Tests
         [InlineData(16, 0x1021UL, 0xFFFFUL, 0x0UL, true, true, 0x6F91UL)]        // CRC-16/MCRF4XX
         [InlineData(32, 0xAFUL, 0x0UL, 0x0UL, false, false, 0xBD0BE338UL)]       // CRC-32/XFER
         [InlineData(32, 0x8001801BUL, 0x0UL, 0x0UL, true, true, 0x6EC2EDC4UL)]   // CRC-32/CD-ROM-EDC
-        public void 自定义算法_按参数计算(int w, ulong poly, ulong init, ulong xo, bool ri, bool ro, ulong check)
+        public void CustomSpec_ComputesFromParameters(int w, ulong poly, ulong init, ulong xo, bool ri, bool ro, ulong check)
         {
             var s = new CrcSpec { Name = "自定义", Width = w, Poly = poly, Init = init, XorOut = xo, RefIn = ri, RefOut = ro };
             Assert.Equal(check, s.Compute(Std, 0, Std.Length));
@@ -167,7 +167,7 @@ namespace CommStudio.Tests
         [InlineData("CRC-16/MODBUS", true, "4B 37")]
         [InlineData("CRC-32(ISO/IEC)", false, "26 39 F4 CB")]
         [InlineData("CRC-32(ISO/IEC)", true, "CB F4 39 26")]
-        public void CRC结果字节序(string name, bool big, string hex)
+        public void ComputeBytes_ByteOrder(string name, bool big, string hex)
         {
             Assert.Equal(hex, ByteUtil.ToHex(CrcPresets.Find(name).ComputeBytes(Std, 0, Std.Length, big)));
         }
@@ -182,7 +182,7 @@ namespace CommStudio.Tests
         [InlineData("010", null)]
         [InlineData("0x1", null)]
         [InlineData(null, null)]
-        public void HEX输入_分隔符与0x_非法与奇数长度被拒(string text, string want)
+        public void TryParseHex_SeparatorsAnd0x_RejectsInvalidAndOdd(string text, string want)
         {
             byte[] b;
             Assert.Equal(want != null, ByteUtil.TryParseHex(text, out b));
@@ -198,7 +198,7 @@ namespace CommStudio.Tests
         [InlineData("\\x4", "78 34")]
         [InlineData("a\\", "61 5C")]
         [InlineData("中\\n", "E4 B8 AD 0A")]
-        public void 文本输入_转义(string text, string hex)
+        public void FromText_Escapes(string text, string hex)
         {
             Assert.Equal(hex, ByteUtil.ToHex(ByteUtil.FromText(text, new UTF8Encoding(false))));
         }
@@ -219,7 +219,7 @@ namespace CommStudio.Tests
         [InlineData("LRC(8)", false, "23")]
         [InlineData("CRC-16/X25", true, "90 6E")]
         [InlineData("CRC-32/BZIP2", false, "18 19 89 FC")]
-        public void 追加校验_各算法与字节序(string name, bool big, string tail)
+        public void AppendedCheck_EachKindAndByteOrder(string name, bool big, string tail)
         {
             CheckSpec ck = CheckFactory.All(true).First(c => c.Name == name);
             ck.BigEndian = big;

@@ -25,7 +25,7 @@ namespace CommStudio.Tests
         [InlineData(15, 0x13, 10, "CD 01", "0F 00 13 00 0A 02 CD 01", null)]
         [InlineData(16, 1, 1, "00 0A 01 02", "10 00 01 00 02 04 00 0A 01 02", null)]
         [InlineData(23, 3, 6, "00 FF 00 FF 00 FF", "17 00 03 00 06 00 03 00 03 06 00 FF 00 FF 00 FF", null)]
-        public void 请求构造并封装_逐字节相符(byte func, int addr, int count, string extra, string pduHex, string rtuHex)
+        public void Request_BuiltAndWrapped_ByteForByte(byte func, int addr, int count, string extra, string pduHex, string rtuHex)
         {
             Assert.Equal(func >= 5, ModbusFunc.IsWrite(func)); // 面板据此决定是否解析写入值
             byte[] pdu = ModbusPdu.BuildRequest(func, (ushort)addr, (ushort)count, H(extra));
@@ -41,7 +41,7 @@ namespace CommStudio.Tests
         }
 
         [Fact]
-        public void 拆包_RTU与TCP_含翻转与短帧()
+        public void Unwrap_RtuAndTcp_FlippedAndShortFrames()
         {
             byte[] rtu = ModbusRtu.Wrap(1, H("03 00 00 00 02"));
             Assert.Equal("01 03 00 00 00 02 C4 0B", X(rtu));
@@ -90,7 +90,7 @@ namespace CommStudio.Tests
         [InlineData(23, 1, 244, false)]
         [InlineData(23, 125, 242, true)]
         [InlineData(7, 1, 0, false)]
-        public void 请求构造_数量越界报错(byte func, int count, int extraLen, bool ok)
+        public void BuildRequest_QuantityBounds(byte func, int count, int extraLen, bool ok)
         {
             Action build = () => ModbusPdu.BuildRequest(func, 0, (ushort)count, new byte[extraLen]);
             if (ok) { build(); return; }
@@ -102,7 +102,7 @@ namespace CommStudio.Tests
         [InlineData("03 04 12 34 56 78", new[] { "4660", "0x1234", "22136", "0x5678" })]
         [InlineData("01 01 05", new[] { "1 0 1 0 0 0 0 0" })]
         [InlineData("83 02", new[] { "03", "02", "非法数据地址" })]
-        public void 应答解释(string pdu, string[] parts)
+        public void Explain_Responses(string pdu, string[] parts)
         {
             string text = ModbusPdu.Explain(H(pdu), false);
             foreach (string p in parts) Assert.Contains(p, text);
@@ -110,7 +110,7 @@ namespace CommStudio.Tests
 
         // 端到端：主站经 TcpClientLink 发请求，TcpServerLink 一侧像 SessionView.HandleSlaveRequest 那样应答
         [Fact]
-        public void 从站经TCP应答主站请求()
+        public void Slave_AnswersMasterOverTcp()
         {
             var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
             int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
@@ -170,7 +170,7 @@ namespace CommStudio.Tests
         [InlineData("0F 00 10 00 0A 02 CD 01", "0F 00 10 00 0A", "01 00 10 00 0A", "01 02 CD 01")]
         [InlineData("10 00 10 00 02 04 00 01 00 02", "10 00 10 00 02", "03 00 10 00 02", "03 04 00 01 00 02")]
         [InlineData("17 00 00 00 02 00 01 00 01 02 00 FF", "17 04 12 34 00 FF", "03 00 00 00 02", "03 04 12 34 00 FF")]
-        public void 从站各功能的读写效果(string req, string resp, string back, string backResp)
+        public void Slave_EachFunctionReadsAndWrites(string req, string resp, string back, string backResp)
         {
             ModbusSlaveStore s = Preset();
             Assert.Equal(resp, X(s.Handle(1, H(req))));
@@ -195,7 +195,7 @@ namespace CommStudio.Tests
         [InlineData("17 00 00 00 01 00 00 00 00 00", "97 03")]
         [InlineData("17 00 00 00 01 00 00 00 01 02 00", "97 03")]
         [InlineData("17 00 00 00 01 00 00", "97 03")]
-        public void 从站异常码(string req, string resp)
+        public void Slave_ExceptionCodes(string req, string resp)
         {
             ModbusSlaveStore s = Preset();
             Assert.Equal(resp, X(s.Handle(1, H(req))));
@@ -204,7 +204,7 @@ namespace CommStudio.Tests
         }
 
         [Fact]
-        public void 从站日志与空PDU()
+        public void Slave_LogAndEmptyPdu()
         {
             var s = new ModbusSlaveStore();
             var lines = new List<string>();
