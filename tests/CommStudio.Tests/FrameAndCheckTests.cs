@@ -65,6 +65,22 @@ namespace CommStudio.Tests
             FrameParseResult r = FrameCodec.Decode(t, f);
             Assert.True(r.Ok, r.Error);
             Assert.Equal("11 22", Val(r, "数据"));
+
+            // 数据框里不是合法十六进制：报错，不发空数据区
+            v["数据"] = "11 2G";
+            Assert.Empty(FrameCodec.Encode(t, v, out err));
+            Assert.Contains("不是合法十六进制", err);
+        }
+
+        [Fact]
+        public void NumberFieldsWiderThan4Bytes_EncodeAndDecodeWhole()
+        {
+            var t = new FrameTemplate();
+            t.Fields.Add(new FrameField { Name = "地址", Kind = FieldKind.Addr, Size = 6 });
+            string err;
+            Assert.Equal("00 00 01 02 03 04", ByteUtil.ToHex(FrameCodec.Encode(t, new Dictionary<string, string> { { "地址", "0x01020304" } }, out err)));
+            FrameParseResult r = FrameCodec.Decode(t, ByteUtil.ParseHex("01 00 00 00 00 05"));
+            Assert.Equal("1099511627781", r.Values[0].Display);
         }
 
         [Fact]

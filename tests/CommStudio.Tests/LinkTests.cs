@@ -43,20 +43,27 @@ namespace CommStudio.Tests
             int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p;
         }
         private static void Send(ILink l, string s, string target) { byte[] b = Encoding.ASCII.GetBytes(s); l.Send(b, 0, b.Length, target); }
+        // socat 虚拟串口对：dir 下的 A 与 B 两端互通
+        private static Process PtyPair(out string dir, out string a, out string b)
+        {
+            dir = Path.Combine(Path.GetTempPath(), "cs-pty-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            a = Path.Combine(dir, "A"); b = Path.Combine(dir, "B");
+            Process socat = Process.Start(new ProcessStartInfo("socat", "pty,raw,echo=0,link=" + a + " pty,raw,echo=0,link=" + b) { UseShellExecute = false });
+            for (int i = 0; i < 100 && !(File.Exists(a) && File.Exists(b)); i++) Thread.Sleep(30);
+            return socat;
+        }
 
         [Fact]
         public void Serial_SendsAndReceivesOverPtyPair()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "cs-pty-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            string a = Path.Combine(dir, "A"), b = Path.Combine(dir, "B");
-            Process socat = Process.Start(new ProcessStartInfo("socat", "pty,raw,echo=0,link=" + a + " pty,raw,echo=0,link=" + b) { UseShellExecute = false });
+            string dir, a, b;
+            Process socat = PtyPair(out dir, out a, out b);
             // pty 不支持 DTR/RTS 的 ioctl（ENOTTY），这里按用户在配置里关掉 DTR/RTS 打开
             var link = new SerialLink { PortName = SerialPorts.NormalizePortName(a), BaudRate = 115200, DtrEnable = false, RtsEnable = false };
             var rx = Rx(link); var log = Log(link);
             try
             {
-                for (int i = 0; i < 100 && !(File.Exists(a) && File.Exists(b)); i++) Thread.Sleep(30);
                 link.Open();
                 Assert.True(link.IsOpen);
                 Assert.Contains(log, e => e.Message.StartsWith("串口已打开") && !e.IsError);
@@ -79,6 +86,30 @@ namespace CommStudio.Tests
             {
                 link.Close();
                 try { socat.Kill(); socat.WaitForExit(2000); } catch { }
+                try { Directory.Delete(dir, true); } catch { }
+            }
+        }
+
+        [Fact]
+        public void Serial_DeviceGone_LogsErrorAndNoLongerOpen()
+        {
+            string dir, a, b;
+            Process socat = PtyPair(out dir, out a, out b);
+            var link = new SerialLink { PortName = a, DtrEnable = false, RtsEnable = false };
+            var log = Log(link);
+            try
+            {
+                link.Open();
+                // 设备拔出：虚拟串口对的另一端消失，读线程应报错并关闭串口
+                socat.Kill(); socat.WaitForExit(2000);
+                for (int i = 0; i < 100 && log.Count < 2; i++) Thread.Sleep(30);
+                Assert.Contains(log, e => e.IsError && e.Message.StartsWith("串口读取失败"));
+                Assert.False(link.IsOpen);
+            }
+            finally
+            {
+                link.Close();
+                try { socat.Kill(); } catch { }
                 try { Directory.Delete(dir, true); } catch { }
             }
         }

@@ -366,7 +366,10 @@ namespace CommStudio.Core
                     {
                         byte[] bytes;
                         if (!ByteUtil.TryParseHex(GetValue(values, f.Name), out bytes))
-                            bytes = new byte[0];
+                        {
+                            error = "字段「" + f.Name + "」的数据不是合法十六进制";
+                            return new byte[0];
+                        }
                         buf.AddRange(bytes);
                         break;
                     }
@@ -426,7 +429,7 @@ namespace CommStudio.Core
                             res.Error = "数据太短：读不到长度字段";
                             return res;
                         }
-                        uint num = BytesToNumber(frame, pos, sz, f.BigEndian);
+                        ulong num = BytesToNumber(frame, pos, sz, f.BigEndian);
                         res.Values.Add(new FieldValue
                         {
                             Name = f.Name,
@@ -453,7 +456,7 @@ namespace CommStudio.Core
                             res.Error = "数据太短：读不到字段「" + f.Name + "」";
                             return res;
                         }
-                        uint num = BytesToNumber(frame, pos, sz, f.BigEndian);
+                        ulong num = BytesToNumber(frame, pos, sz, f.BigEndian);
                         res.Values.Add(new FieldValue
                         {
                             Name = f.Name,
@@ -556,18 +559,19 @@ namespace CommStudio.Core
             for (int i = 0; i < size; i++)
             {
                 int shift = bigEndian ? 8 * (size - 1 - i) : 8 * i;
-                b[i] = (byte)((v >> shift) & 0xFF);
+                b[i] = shift < 32 ? (byte)((v >> shift) & 0xFF) : (byte)0;
             }
             return b;
         }
 
-        public static uint BytesToNumber(byte[] d, int off, int size, bool bigEndian)
+        public static ulong BytesToNumber(byte[] d, int off, int size, bool bigEndian)
         {
-            uint v = 0;
+            ulong v = 0;
             for (int i = 0; i < size; i++)
             {
                 int shift = bigEndian ? 8 * (size - 1 - i) : 8 * i;
-                v |= ((uint)d[off + i]) << shift;
+                if (shift < 64)
+                    v |= ((ulong)d[off + i]) << shift;
             }
             return v;
         }

@@ -157,7 +157,11 @@ namespace CommStudio.Core
                 int n;
                 try { n = p.Read(buf, 0, buf.Length); }
                 catch (TimeoutException) { continue; }
-                catch (Exception) { break; }
+                catch (Exception ex)
+                {
+                    if (!_stop) { RaiseLog("串口读取失败，已关闭: " + ex.Message, true); try { p.Close(); } catch { } }
+                    break;
+                }
                 if (n > 0)
                 {
                     byte[] d = new byte[n];

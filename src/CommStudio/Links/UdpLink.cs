@@ -58,6 +58,7 @@ namespace CommStudio.Core
                 IPEndPoint ep = new IPEndPoint(IPAddress.Any, 0);
                 byte[] d;
                 try { d = _udp.Receive(ref ep); }
+                catch (SocketException ex) when (ex.SocketErrorCode == SocketError.ConnectionReset) { continue; }  // 上次发往的远端端口未打开
                 catch (Exception) { break; }
                 if (d == null || d.Length == 0) continue;
                 RaiseReceived(d, ep.ToString());
