@@ -42,45 +42,44 @@ namespace CommStudio.Ui
 				return;
 			}
 			Grid.Items.Clear();
-			int num = ParseInt(TxtStart.Text, 0);
-			int num2 = Math.Min(500, Math.Max(1, ParseInt(TxtCount.Text, 20)));
-			bool flag = IsCoilArea();
-			bool flag2 = CmbArea.SelectedIndex == 1 || CmbArea.SelectedIndex == 3;
-			for (int i = 0; i < num2; i++)
+			int start = ParseInt(TxtStart.Text, 0);
+			int count = Math.Min(500, Math.Max(1, ParseInt(TxtCount.Text, 20)));
+			bool coils = IsCoilArea();
+			bool inputArea = CmbArea.SelectedIndex == 1 || CmbArea.SelectedIndex == 3;
+			for (int i = 0; i < count; i++)
 			{
-				int num3 = num + i;
-				if (num3 < 0 || num3 >= 65536)
+				int addr = start + i;
+				if (addr < 0 || addr >= 65536)
 				{
 					break;
 				}
-				if (flag)
+				if (coils)
 				{
-					bool flag3 = (flag2 ? _store.GetDiscrete(num3) : _store.GetCoil(num3));
+					bool on = inputArea ? _store.GetDiscrete(addr) : _store.GetCoil(addr);
 					Grid.Items.Add(new Row
 					{
-						Addr = Prefix() + num3.ToString(CultureInfo.InvariantCulture),
-						Hex = ((!flag3) ? "0000" : "FF00"),
-						Dec = ((!flag3) ? "0" : "1"),
-						Int16 = ((!flag3) ? "OFF" : "ON"),
+						Addr = Prefix() + addr.ToString(CultureInfo.InvariantCulture),
+						Hex = on ? "FF00" : "0000",
+						Dec = on ? "1" : "0",
+						Int16 = on ? "ON" : "OFF",
 						Float = ""
 					});
 					continue;
 				}
-				ushort num4 = (flag2 ? _store.GetInput(num3) : _store.GetHolding(num3));
-				string text = "";
-				if (num3 + 1 < 65536)
+				ushort reg = inputArea ? _store.GetInput(addr) : _store.GetHolding(addr);
+				string floatText = "";
+				if (addr + 1 < 65536)
 				{
-					uint num5 = (uint)((flag2 ? _store.GetInput(num3 + 1) : _store.GetHolding(num3 + 1)) << 16) | num4;
-					float num6 = BitConverter.ToSingle(BitConverter.GetBytes(num5), 0);
-					text = num6.ToString("F4", CultureInfo.InvariantCulture);
+					uint bits = (uint)((inputArea ? _store.GetInput(addr + 1) : _store.GetHolding(addr + 1)) << 16) | reg;
+					floatText = BitConverter.ToSingle(BitConverter.GetBytes(bits), 0).ToString("F4", CultureInfo.InvariantCulture);
 				}
 				Grid.Items.Add(new Row
 				{
-					Addr = Prefix() + num3.ToString(CultureInfo.InvariantCulture),
-					Hex = "0x" + num4.ToString("X4", CultureInfo.InvariantCulture),
-					Dec = num4.ToString(CultureInfo.InvariantCulture),
-					Int16 = ((short)num4).ToString(CultureInfo.InvariantCulture),
-					Float = text
+					Addr = Prefix() + addr.ToString(CultureInfo.InvariantCulture),
+					Hex = "0x" + reg.ToString("X4", CultureInfo.InvariantCulture),
+					Dec = reg.ToString(CultureInfo.InvariantCulture),
+					Int16 = ((short)reg).ToString(CultureInfo.InvariantCulture),
+					Float = floatText
 				});
 			}
 			TxtInfo.Text = string.Format(CultureInfo.InvariantCulture, "显示 {0} 项（最多 500）", Grid.Items.Count);
@@ -131,12 +130,12 @@ namespace CommStudio.Ui
 
 		private void FillRange(object sender, RoutedEventArgs e)
 		{
-			int num = ParseInt(TxtFStart.Text, 0);
-			int num2 = Math.Min(2000, Math.Max(1, ParseInt(TxtFCount.Text, 10)));
+			int start = ParseInt(TxtFStart.Text, 0);
+			int count = Math.Min(2000, Math.Max(1, ParseInt(TxtFCount.Text, 10)));
 			uint v = ParseU(TxtFValue.Text, 0u);
-			for (int i = 0; i < num2; i++)
+			for (int i = 0; i < count; i++)
 			{
-				ApplyValue(num + i, v);
+				ApplyValue(start + i, v);
 			}
 			Reload(null, null);
 		}
