@@ -180,7 +180,7 @@ namespace CommStudio.Core
                 try { p.DiscardInBuffer(); } catch { }
                 try { p.DiscardOutBuffer(); } catch { }
                 try { p.Close(); } catch { }
-                try { ((IDisposable)p).Dispose(); } catch { }
+                try { p.Dispose(); } catch { }
             }
             Thread t = _thread;
             _thread = null;

@@ -39,10 +39,7 @@ namespace CommStudio.Core
                 if (Broadcast) u.EnableBroadcast = true;
                 u.Client.Bind(new IPEndPoint(IPAddress.Any, LocalPort));
                 if (MulticastGroup.Length > 0)
-                {
-                    IPAddress g = IPAddress.Parse(MulticastGroup);
-                    u.JoinMulticastGroup(g);
-                }
+                    u.JoinMulticastGroup(IPAddress.Parse(MulticastGroup));
                 _udp = u; _stop = false;
                 _thread = new Thread(ReadLoop) { IsBackground = true, Name = "udp-" + LocalPort };
                 _thread.Start();
@@ -73,7 +70,7 @@ namespace CommStudio.Core
             {
                 try { u.DropMulticastGroup(IPAddress.Parse(MulticastGroup)); } catch { }
                 try { u.Close(); } catch { }
-                try { ((IDisposable)u).Dispose(); } catch { }
+                try { u.Dispose(); } catch { }
             }
             Thread t = _thread;
             _thread = null;
@@ -88,9 +85,9 @@ namespace CommStudio.Core
             Array.Copy(data, offset, buf, 0, count);
             IPEndPoint to = ResolveTarget(target);
             if (to == null) throw new InvalidOperationException("未指定远端地址（请在配置里填远端 IP 与端口，或在发送目标里写 ip:port）");
-            int boundT = _udp.Send(buf, buf.Length, to);
-            _tx += boundT;
-            return boundT;
+            int sent = _udp.Send(buf, buf.Length, to);
+            _tx += sent;
+            return sent;
         }
 
         public IPEndPoint ResolveTarget(string target)
