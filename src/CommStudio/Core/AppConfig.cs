@@ -147,7 +147,7 @@ namespace CommStudio.Core
 		{
 			JVal jVal = JVal.Obj();
 			jVal.Set("name", JVal.Of(s.Name));
-			jVal.Set("width", JVal.Of((long)s.Width));
+			jVal.Set("width", JVal.Of(s.Width));
 			jVal.Set("poly", JVal.Of(s.Poly.ToString("X", CultureInfo.InvariantCulture)));
 			jVal.Set("init", JVal.Of(s.Init.ToString("X", CultureInfo.InvariantCulture)));
 			jVal.Set("xorout", JVal.Of(s.XorOut.ToString("X", CultureInfo.InvariantCulture)));

@@ -81,7 +81,7 @@ namespace CommStudio.Core
             ulong r = 0;
             for (int i = 0; i < width; i++)
             {
-                if (((long)value & (1L << i)) != 0)
+                if ((value & (1UL << i)) != 0)
                     r |= 1UL << (width - 1 - i);
             }
             return r;

@@ -105,12 +105,12 @@ namespace CommStudio.Core
             JVal o = JVal.Obj();
             o.Set("name", JVal.Of(Name));
             o.Set("kind", JVal.Of((long)Kind));
-            o.Set("size", JVal.Of((long)Size));
+            o.Set("size", JVal.Of(Size));
             o.Set("bigEndian", JVal.Of(BigEndian));
             o.Set("constHex", JVal.Of(ConstHex));
-            o.Set("lengthAdjust", JVal.Of((long)LengthAdjust));
+            o.Set("lengthAdjust", JVal.Of(LengthAdjust));
             o.Set("dataVariable", JVal.Of(DataVariable));
-            o.Set("checkSkipBytes", JVal.Of((long)CheckSkipBytes));
+            o.Set("checkSkipBytes", JVal.Of(CheckSkipBytes));
             o.Set("note", JVal.Of(Note));
             JVal c = JVal.Obj();
             c.Set("kind", JVal.Of((long)Check.Kind));
@@ -119,7 +119,7 @@ namespace CommStudio.Core
             {
                 JVal cc = JVal.Obj();
                 cc.Set("name", JVal.Of(Check.Crc.Name));
-                cc.Set("width", JVal.Of((long)Check.Crc.Width));
+                cc.Set("width", JVal.Of(Check.Crc.Width));
                 cc.Set("poly", JVal.Of(Check.Crc.Poly.ToString("X", CultureInfo.InvariantCulture)));
                 cc.Set("init", JVal.Of(Check.Crc.Init.ToString("X", CultureInfo.InvariantCulture)));
                 cc.Set("xorout", JVal.Of(Check.Crc.XorOut.ToString("X", CultureInfo.InvariantCulture)));

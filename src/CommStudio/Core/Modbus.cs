@@ -129,7 +129,7 @@ namespace CommStudio.Core
             if (!isRequest && (f & 0x80) != 0)
             {
                 byte code = pdu.Length > 1 ? pdu[1] : (byte)0;
-                return "异常响应 功能 " + ((byte)(f & 0x7F)).ToString("D2", CultureInfo.InvariantCulture)
+                return "异常响应 功能 " + (f & 0x7F).ToString("D2", CultureInfo.InvariantCulture)
                     + "，异常码 " + code.ToString("D2", CultureInfo.InvariantCulture) + " " + ExceptionName(code);
             }
             StringBuilder sb = new StringBuilder(ModbusFunc.Name(f));

@@ -78,8 +78,8 @@ namespace CommStudio.Core
                 o.Set("name", JVal.Of(it.Name));
                 o.Set("text", JVal.Of(it.Text));
                 o.Set("hex", JVal.Of(it.HexMode));
-                o.Set("interval", JVal.Of((long)it.Interval));
-                o.Set("eol", JVal.Of((long)it.EolIndex));
+                o.Set("interval", JVal.Of(it.Interval));
+                o.Set("eol", JVal.Of(it.EolIndex));
                 arr.Add(o);
             }
             return arr;
