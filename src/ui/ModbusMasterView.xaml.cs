@@ -88,11 +88,11 @@ namespace CommStudio.Ui
         {
             switch (CurrentFunc())
             {
-                case 5: TxtHint.Text = "值：0=OFF，非0=ON"; break;
-                case 6: TxtHint.Text = "值：单个 16 位寄存器值（支持 0x 前缀）"; break;
-                case 15: TxtHint.Text = "值：逗号分隔的 0/1，如 1,0,1,1"; break;
-                case 16:
-                case 23: TxtHint.Text = "值：逗号分隔的寄存器值，如 1,2,0x10"; break;
+                case ModbusFunc.WriteSingleCoil: TxtHint.Text = "值：0=OFF，非0=ON"; break;
+                case ModbusFunc.WriteSingleReg: TxtHint.Text = "值：单个 16 位寄存器值（支持 0x 前缀）"; break;
+                case ModbusFunc.WriteMultipleCoils: TxtHint.Text = "值：逗号分隔的 0/1，如 1,0,1,1"; break;
+                case ModbusFunc.WriteMultipleRegs:
+                case ModbusFunc.ReadWriteMultiple: TxtHint.Text = "值：逗号分隔的寄存器值，如 1,2,0x10"; break;
                 default: TxtHint.Text = "数量：读取的线圈/寄存器个数（1~125）"; break;
             }
         }

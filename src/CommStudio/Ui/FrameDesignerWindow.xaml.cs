@@ -29,7 +29,7 @@ namespace CommStudio.Ui
             CmbNewKind.Items.Add(KindItem(FieldKind.Seq));
             CmbNewKind.Items.Add(KindItem(FieldKind.Data));
             CmbNewKind.Items.Add(KindItem(FieldKind.Check));
-            CmbNewKind.SelectedIndex = 5;
+            CmbNewKind.SelectedIndex = (int)FieldKind.Data;
         }
 
         private static ComboBoxItem KindItem(FieldKind k)
