@@ -552,8 +552,7 @@ namespace CommStudio.Ui
 
         private static string ParagraphText(Paragraph p)
         {
-            string s = new TextRange(p.ContentStart, p.ContentEnd).Text;
-            return s.TrimEnd('\r', '\n');
+            return new TextRange(p.ContentStart, p.ContentEnd).Text.TrimEnd('\r', '\n');
         }
 
         private void AppendPlain(string line)
@@ -619,7 +618,7 @@ namespace CommStudio.Ui
         {
             Microsoft.Win32.OpenFileDialog dlg = new Microsoft.Win32.OpenFileDialog { Filter = "所有文件|*.*" };
             if (dlg.ShowDialog() != true) return;
-            try { byte[] bytes = File.ReadAllBytes(dlg.FileName); SendBytes(bytes, null); }
+            try { SendBytes(File.ReadAllBytes(dlg.FileName), null); }
             catch (Exception ex) { MessageBox.Show(ex.Message, "发送失败", MessageBoxButton.OK, MessageBoxImage.Warning); }
         }
 

@@ -358,8 +358,7 @@ namespace CommStudio.Core
                             error = "字段「" + f.Name + "」的序号不是合法数字";
                             return new byte[0];
                         }
-                        byte[] bytes = NumberToBytes(seq, Math.Max(1, f.Size), f.BigEndian);
-                        buf.AddRange(bytes);
+                        buf.AddRange(NumberToBytes(seq, Math.Max(1, f.Size), f.BigEndian));
                         break;
                     }
                     case FieldKind.Data:
@@ -377,8 +376,7 @@ namespace CommStudio.Core
                     {
                         int skip = Math.Min(f.CheckSkipBytes, buf.Count);
                         byte[] whole = buf.ToArray();
-                        byte[] checkBytes = f.Check.Compute(whole, skip, whole.Length - skip);
-                        buf.AddRange(checkBytes);
+                        buf.AddRange(f.Check.Compute(whole, skip, whole.Length - skip));
                         break;
                     }
                 }
@@ -586,8 +584,7 @@ namespace CommStudio.Core
                 error = "字段「" + f.Name + "」的值「" + raw + "」不是合法数字";
                 return new byte[0];
             }
-            byte[] b = NumberToBytes(v, Math.Max(1, f.Size), f.BigEndian);
-            return b;
+            return NumberToBytes(v, Math.Max(1, f.Size), f.BigEndian);
         }
 
         #endregion

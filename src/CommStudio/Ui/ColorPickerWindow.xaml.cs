@@ -29,8 +29,7 @@ namespace CommStudio.Ui
             win.Owner = owner;
             win.TxtTitle.Text = title;
             win.SetColor(current);
-            bool? ok = win.ShowDialog();
-            return ok == true ? win.Selected : (Color?)null;
+            return win.ShowDialog() == true ? win.Selected : (Color?)null;
         }
 
         private void BuildSwatches()
@@ -52,8 +51,7 @@ namespace CommStudio.Ui
                 b.BorderThickness = new Thickness(1);
                 b.Cursor = System.Windows.Input.Cursors.Hand;
                 b.ToolTip = "#" + hex;
-                Color captured = c;
-                b.MouseLeftButtonDown += delegate(object s, MouseButtonEventArgs e) { SetColor(captured); };
+                b.MouseLeftButtonDown += delegate(object s, MouseButtonEventArgs e) { SetColor(c); };
                 Swatches.Children.Add(b);
             }
         }

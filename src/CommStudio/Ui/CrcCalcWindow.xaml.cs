@@ -71,7 +71,7 @@ namespace CommStudio.Ui
         private CrcSpec CurrentSpec()
         {
             int width = CmbWidth.SelectedIndex == 0 ? 8 : (CmbWidth.SelectedIndex == 2 ? 32 : 16);
-            CrcSpec sp = new CrcSpec
+            return new CrcSpec
             {
                 Name = "自定义",
                 Width = width,
@@ -81,7 +81,6 @@ namespace CommStudio.Ui
                 RefIn = ChkRefIn.IsChecked == true,
                 RefOut = ChkRefOut.IsChecked == true,
             };
-            return sp;
         }
 
         private static ulong ParseU(string hex, ulong def)
@@ -127,8 +126,7 @@ namespace CommStudio.Ui
             {
                 byte[] vb = p.ComputeBytes(data, 0, data.Length, false);
                 sb.Append(p.Name.PadRight(22)).Append("0x");
-                ulong vv = p.Compute(data);
-                sb.Append(vv.ToString("X" + (p.Width / 4).ToString(System.Globalization.CultureInfo.InvariantCulture),
+                sb.Append(p.Compute(data).ToString("X" + (p.Width / 4).ToString(System.Globalization.CultureInfo.InvariantCulture),
                     System.Globalization.CultureInfo.InvariantCulture));
                 sb.Append("   线序 ").Append(CommStudio.Core.ByteUtil.ToHex(vb));
                 sb.Append(Environment.NewLine);
@@ -138,8 +136,7 @@ namespace CommStudio.Ui
 
         private void CopyValue(object sender, RoutedEventArgs e)
         {
-            string s = TxtOutBytes.Text ?? "";
-            try { Clipboard.SetText(s); } catch { }
+            try { Clipboard.SetText(TxtOutBytes.Text ?? ""); } catch { }
         }
 
         private void AppendValue(object sender, RoutedEventArgs e)
@@ -147,8 +144,7 @@ namespace CommStudio.Ui
             byte[] b;
             if (!ByteUtil.TryParseHex(TxtOutBytes.Text, out b) || b.Length == 0) return;
             string cur = (InputBox.Text ?? "").TrimEnd();
-            string add = ByteUtil.ToHex(b);
-            InputBox.Text = cur + (cur.Length > 0 ? " " : "") + add;
+            InputBox.Text = cur + (cur.Length > 0 ? " " : "") + ByteUtil.ToHex(b);
         }
 
         private void SaveCustom(object sender, RoutedEventArgs e)

@@ -149,8 +149,7 @@ namespace CommStudio.Ui
             if (ChkAutoParse.IsChecked != true) return;
             FrameTemplate t = Current();
             if (t == null) return;
-            FrameParseResult r = FrameCodec.Decode(t, data);
-            ShowParse(r);
+            ShowParse(FrameCodec.Decode(t, data));
         }
 
         private void ShowParse(FrameParseResult r)
