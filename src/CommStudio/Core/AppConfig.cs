@@ -22,20 +22,20 @@ namespace CommStudio.Core
 		{
 			get
 			{
-				string text;
+				string dir;
 				try
 				{
-					text = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+					dir = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
 				}
 				catch
 				{
-					text = ".";
+					dir = ".";
 				}
-				if (string.IsNullOrEmpty(text))
+				if (string.IsNullOrEmpty(dir))
 				{
-					text = ".";
+					dir = ".";
 				}
-				return Path.Combine(text, "CommStudio");
+				return Path.Combine(dir, "CommStudio");
 			}
 		}
 
@@ -58,32 +58,32 @@ namespace CommStudio.Core
 
 		public JVal ToJson()
 		{
-			JVal jVal = JVal.Obj();
-			JVal jVal2 = JVal.Arr();
+			JVal root = JVal.Obj();
+			JVal templates = JVal.Arr();
 			foreach (FrameTemplate template in Templates)
 			{
-				jVal2.Add(template.ToJson());
+				templates.Add(template.ToJson());
 			}
-			jVal.Set("templates", jVal2);
-			JVal jVal3 = JVal.Arr();
+			root.Set("templates", templates);
+			JVal crcs = JVal.Arr();
 			foreach (CrcSpec customCrc in CustomCrcs)
 			{
-				jVal3.Add(CrcJson(customCrc));
+				crcs.Add(CrcJson(customCrc));
 			}
-			jVal.Set("customCrcs", jVal3);
-			JVal jVal4 = JVal.Arr();
+			root.Set("customCrcs", crcs);
+			JVal sessions = JVal.Arr();
 			foreach (SessionConfig session in Sessions)
 			{
-				jVal4.Add(session.ToJson());
+				sessions.Add(session.ToJson());
 			}
-			jVal.Set("sessions", jVal4);
-			JVal jVal5 = JVal.Arr();
+			root.Set("sessions", sessions);
+			JVal history = JVal.Arr();
 			foreach (string item in History)
 			{
-				jVal5.Add(JVal.Of(item));
+				history.Add(JVal.Of(item));
 			}
-			jVal.Set("history", jVal5);
-			return jVal;
+			root.Set("history", history);
+			return root;
 		}
 
 		public static AppConfig Load()
@@ -96,39 +96,39 @@ namespace CommStudio.Core
 					appConfig.Templates.Add(FrameTemplate.Sample());
 					return appConfig;
 				}
-				JVal jVal = JVal.Parse(File.ReadAllText(FilePath, Encoding.UTF8));
-				JVal jVal2 = jVal.Get("templates");
-				if (jVal2 != null && jVal2.Type == JVal.Kind.Arr)
+				JVal root = JVal.Parse(File.ReadAllText(FilePath, Encoding.UTF8));
+				JVal templates = root.Get("templates");
+				if (templates != null && templates.Type == JVal.Kind.Arr)
 				{
-					foreach (JVal item in jVal2.Items)
+					foreach (JVal item in templates.Items)
 					{
 						appConfig.Templates.Add(FrameTemplate.FromJson(item));
 					}
 				}
-				JVal jVal3 = jVal.Get("customCrcs");
-				if (jVal3 != null && jVal3.Type == JVal.Kind.Arr)
+				JVal crcs = root.Get("customCrcs");
+				if (crcs != null && crcs.Type == JVal.Kind.Arr)
 				{
-					foreach (JVal item2 in jVal3.Items)
+					foreach (JVal item in crcs.Items)
 					{
-						appConfig.CustomCrcs.Add(CrcFromJson(item2));
+						appConfig.CustomCrcs.Add(CrcFromJson(item));
 					}
 				}
-				JVal jVal4 = jVal.Get("sessions");
-				if (jVal4 != null && jVal4.Type == JVal.Kind.Arr)
+				JVal sessions = root.Get("sessions");
+				if (sessions != null && sessions.Type == JVal.Kind.Arr)
 				{
-					foreach (JVal item3 in jVal4.Items)
+					foreach (JVal item in sessions.Items)
 					{
-						appConfig.Sessions.Add(SessionConfig.FromJson(item3));
+						appConfig.Sessions.Add(SessionConfig.FromJson(item));
 					}
 				}
-				JVal jVal5 = jVal.Get("history");
-				if (jVal5 != null && jVal5.Type == JVal.Kind.Arr)
+				JVal history = root.Get("history");
+				if (history != null && history.Type == JVal.Kind.Arr)
 				{
-					foreach (JVal item4 in jVal5.Items)
+					foreach (JVal item in history.Items)
 					{
-						if (item4.Type == JVal.Kind.Str)
+						if (item.Type == JVal.Kind.Str)
 						{
-							appConfig.History.Add(item4.S);
+							appConfig.History.Add(item.S);
 						}
 					}
 				}

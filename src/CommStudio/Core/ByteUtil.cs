@@ -48,17 +48,17 @@ namespace CommStudio.Core
 				}
 				stringBuilder.Append(HexDigits[num]);
 			}
-			string text2 = stringBuilder.ToString();
-			if (text2.Length % 2 != 0)
+			string digits = stringBuilder.ToString();
+			if (digits.Length % 2 != 0)
 			{
 				return false;
 			}
-			byte[] array = new byte[text2.Length / 2];
-			for (int j = 0; j < array.Length; j++)
+			byte[] result = new byte[digits.Length / 2];
+			for (int j = 0; j < result.Length; j++)
 			{
-				array[j] = (byte)((HexVal(text2[2 * j]) << 4) | HexVal(text2[2 * j + 1]));
+				result[j] = (byte)((HexVal(digits[2 * j]) << 4) | HexVal(digits[2 * j + 1]));
 			}
-			bytes = array;
+			bytes = result;
 			return true;
 		}
 
@@ -269,11 +269,11 @@ namespace CommStudio.Core
 				}
 				if (c == 'x' && i + 2 < text.Length)
 				{
-					int num = HexVal(text[i + 1]);
-					int num2 = HexVal(text[i + 2]);
-					if (num >= 0 && num2 >= 0)
+					int hi = HexVal(text[i + 1]);
+					int lo = HexVal(text[i + 2]);
+					if (hi >= 0 && lo >= 0)
 					{
-						memoryStream.WriteByte((byte)((num << 4) | num2));
+						memoryStream.WriteByte((byte)((hi << 4) | lo));
 						i += 2;
 						continue;
 					}

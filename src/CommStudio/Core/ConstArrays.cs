@@ -17,35 +17,35 @@ namespace CommStudio.Core
 
 		public static byte[] Bytes(string hex)
 		{
-			string[] array = Tokens(hex);
-			byte[] array2 = new byte[array.Length];
-			for (int i = 0; i < array.Length; i++)
+			string[] tokens = Tokens(hex);
+			byte[] result = new byte[tokens.Length];
+			for (int i = 0; i < tokens.Length; i++)
 			{
-				array2[i] = Convert.ToByte(Strip0x(array[i]), 16);
+				result[i] = Convert.ToByte(Strip0x(tokens[i]), 16);
 			}
-			return array2;
+			return result;
 		}
 
 		public static ushort[] UShorts(string hex)
 		{
-			string[] array = Tokens(hex);
-			ushort[] array2 = new ushort[array.Length];
-			for (int i = 0; i < array.Length; i++)
+			string[] tokens = Tokens(hex);
+			ushort[] result = new ushort[tokens.Length];
+			for (int i = 0; i < tokens.Length; i++)
 			{
-				array2[i] = Convert.ToUInt16(Strip0x(array[i]), 16);
+				result[i] = Convert.ToUInt16(Strip0x(tokens[i]), 16);
 			}
-			return array2;
+			return result;
 		}
 
 		public static int[] Ints(string s)
 		{
-			string[] array = Tokens(s);
-			int[] array2 = new int[array.Length];
-			for (int i = 0; i < array.Length; i++)
+			string[] tokens = Tokens(s);
+			int[] result = new int[tokens.Length];
+			for (int i = 0; i < tokens.Length; i++)
 			{
-				array2[i] = Convert.ToInt32(array[i]);
+				result[i] = Convert.ToInt32(tokens[i]);
 			}
-			return array2;
+			return result;
 		}
 
 		private static string Strip0x(string s)
