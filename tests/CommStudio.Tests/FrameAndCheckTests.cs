@@ -157,10 +157,11 @@ namespace CommStudio.Tests
         [InlineData("CRC-32/Q(AIXM)", 0x3010BF7FUL)]
         public void Presets_MatchStandardCheckValues(string name, ulong check)
         {
-            // 同 RunSelfCheck：直接遍历预置表，比对 Expected
+            // 同 RunSelfCheck：直接遍历预置表，比对 Expected；按名取到的副本也带着 Expected
             CrcSpec s = CrcPresets.All.First(p => p.Name == name);
             Assert.Equal(check, s.Expected);
             Assert.Equal(check, s.Compute(Std));
+            Assert.Equal(check, CrcPresets.ExpectedOf(CrcPresets.Find(name)));
         }
 
         // 计算器 CurrentSpec 的拼法：宽度/多项式/初值/结果异或/输入输出反射

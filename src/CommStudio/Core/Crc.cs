@@ -98,6 +98,7 @@ namespace CommStudio.Core
                 XorOut = XorOut,
                 RefIn = RefIn,
                 RefOut = RefOut,
+                Expected = Expected,
             };
         }
 
