@@ -225,14 +225,15 @@ namespace CommStudio.Tests
     [Collection("AppConfig")]
     public class AppendCheckTests
     {
-        // "123456789"：和 = 0x1DD，异或 = 0x31，LRC = 0x100-0xDD = 0x23
+        // "123456789"：和 = 0x1DD，异或 = 0x31，按字异或 = 3132^3334^3536^3738^3900 = 0x3908，LRC = 0x100-0xDD = 0x23
         [Theory]
         [InlineData("无", false, "")]
         [InlineData("累加和(8)", false, "DD")]
         [InlineData("累加和(16)", false, "DD 01")]
         [InlineData("累加和(16)", true, "01 DD")]
         [InlineData("异或(8)", false, "31")]
-        [InlineData("异或(16)", true, "00 31")]
+        [InlineData("异或(16)", true, "39 08")]
+        [InlineData("异或(16)", false, "39 08")]
         [InlineData("LRC(8)", false, "23")]
         [InlineData("CRC-16/X25", true, "90 6E")]
         [InlineData("CRC-32/BZIP2", false, "18 19 89 FC")]

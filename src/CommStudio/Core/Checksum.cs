@@ -133,9 +133,10 @@ namespace CommStudio.Core
                 }
                 case CheckKind.Xor16:
                 {
+                    // 按 16 位字异或：字内字节序同 BigEndian，奇数长度末字节补 0
                     int x = 0;
                     for (int i = 0; i < count; i++)
-                        x ^= data[offset + i];
+                        x ^= data[offset + i] << ((i % 2 == 0) == BigEndian ? 8 : 0);
                     byte[] b = new byte[2];
                     ByteUtil.WriteUInt16(b, 0, (ushort)x, BigEndian);
                     return b;
