@@ -169,6 +169,33 @@ namespace CommStudio.Tests
         }
 
         [Fact]
+        public void TcpClient_PeerCloses_NoLongerOpenAndReconnects()
+        {
+            int port = FreePort(false);
+            var peer = new TcpListener(IPAddress.Loopback, port); peer.Start();
+            var cli = new TcpClientLink { Host = "127.0.0.1", Port = port };
+            var log = Log(cli);
+            try
+            {
+                cli.Open();
+                peer.AcceptTcpClient().Close();
+                for (int i = 0; i < 100 && cli.IsOpen; i++) Thread.Sleep(30);
+                Assert.Contains(log, e => e.Message == "连接已断开");
+                Assert.False(cli.IsOpen);
+                // 不自动重连时可由用户再次连接
+                cli.Open();
+                using (TcpClient again = peer.AcceptTcpClient())
+                {
+                    Assert.True(cli.IsOpen);
+                    Send(cli, "re", null);
+                    var buf = new byte[2];
+                    Assert.Equal(2, again.GetStream().Read(buf, 0, 2));
+                }
+            }
+            finally { cli.Close(); peer.Stop(); }
+        }
+
+        [Fact]
         public void Udp_ExchangesByDefaultRemoteAndByTarget()
         {
             int pa = FreePort(true), pb = FreePort(true);

@@ -58,6 +58,7 @@ namespace CommStudio.Core
                     try { CloseSilent(); Open(); break; } catch { }
                 }
             }
+            else if (!_stop) CloseSilent();     // 不自动重连：关掉死连接，IsOpen 随之为 false，可再次 Open
         }
         private void CloseSilent()
         {
