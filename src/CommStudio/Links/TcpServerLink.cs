@@ -111,16 +111,17 @@ namespace CommStudio.Core
             if (!IsOpen) throw new InvalidOperationException("服务端未启动");
             int sent = 0;
             bool any = false;
+            Exception err = null;
             lock (_sync)
             {
                 foreach (Session s in _sessions)
                 {
                     if (!string.IsNullOrEmpty(target) && s.Name != target) continue;
                     try { s.Stream.Write(data, offset, count); s.Stream.Flush(); sent += count; any = true; }
-                    catch { }
+                    catch (Exception ex) { err = ex; RaiseLog("发送到 " + s.Name + " 失败: " + ex.Message, true); }
                 }
             }
-            if (!any) throw new InvalidOperationException(string.IsNullOrEmpty(target) ? "没有已连接的客户端" : "目标客户端不存在: " + target);
+            if (!any) throw err ?? new InvalidOperationException(string.IsNullOrEmpty(target) ? "没有已连接的客户端" : "目标客户端不存在: " + target);
             _tx += sent;
             return sent;
         }
