@@ -106,7 +106,7 @@ namespace CommStudio.Core
                 IPAddress a;
                 if (!IPAddress.TryParse(RemoteHost, out a))
                 {
-                    try { IPAddress[] all = Dns.GetHostAddresses(RemoteHost); if (all.Length > 0) a = all[0]; } catch { }
+                    try { IPAddress[] all = Dns.GetHostAddresses(RemoteHost); a = Array.Find(all, x => x.AddressFamily == AddressFamily.InterNetwork); } catch { }   // 套接字是 IPv4 的，取第一个 IPv4 地址
                 }
                 if (a != null) return new IPEndPoint(a, RemotePort);
             }
