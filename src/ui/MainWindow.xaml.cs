@@ -17,11 +17,11 @@ namespace CommStudio.Ui
         {
             InitializeComponent();
             bool any = false;
-            try
+            foreach (var cfg in AppState.Config.Sessions)
             {
-                foreach (var cfg in AppState.Config.Sessions) { AddSession(cfg, true); any = true; }
+                try { AddSession(cfg, true); any = true; }
+                catch (Exception ex) { Status("会话加载失败: " + ex.Message); }   // 一个会话出错不影响其余会话
             }
-            catch { }
             if (!any) AddSession(new SessionConfig { Kind = "Serial" }, false); // 首次启动默认一个串口会话
 
             timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
