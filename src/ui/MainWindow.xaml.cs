@@ -173,7 +173,7 @@ namespace CommStudio.Ui
             if (Tabs == null || views == null) { base.OnClosing(e); return; }
             try
             {
-                foreach (var v in views) v.Shutdown();
+                foreach (var v in views) { try { v.Shutdown(); } catch { } }
                 SaveAll();
             }
             catch { }
