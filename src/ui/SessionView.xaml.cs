@@ -428,11 +428,12 @@ namespace CommStudio.Ui
                 new Action(() => { if (!_closing) OnRxChunk(data, remote); }));
         }
 
-        /// <summary>收到一块数据。合帧开启时把 merge 毫秒窗口内到达的块合并成一帧再显示/上报，
+        /// <summary>收到一块数据。合帧开启时把 merge 毫秒窗口内同一来源到达的块合并成一帧再显示/上报，
         /// 这样多次串口读取的分片能被还原成同一次发出的应答。</summary>
         private void OnRxChunk(byte[] data, string remote)
         {
             if (ChkMerge.IsChecked != true) { EmitRxFrame(data, remote); return; }
+            if (_rxPending.Count > 0 && remote != _rxPendingRemote) FlushRxPending();   // 换了来源：先交出上一来源的帧
             if (_rxPending.Count == 0) { _rxPendingStart = DateTime.Now; _rxPendingRemote = remote; }
             _rxPending.AddRange(data);
             if (_rxPending.Count > 4096 || (DateTime.Now - _rxPendingStart).TotalMilliseconds > 500)
