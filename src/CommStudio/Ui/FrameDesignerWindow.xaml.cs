@@ -307,10 +307,12 @@ namespace CommStudio.Ui
 
         private void SaveClick(object sender, RoutedEventArgs e)
         {
+            FrameTemplate keep = _tpl;
             if (_tpl != null) _tpl.Name = TxtName.Text;
             AppState.Save();
             AppState.NotifyTemplatesChanged();
             RefreshList();
+            if (keep != null) TplList.SelectedItem = keep;      // 留在正在编辑的模板上
             MessageBox.Show(this, "已保存，各会话页的模板下拉会自动刷新", "保存", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
