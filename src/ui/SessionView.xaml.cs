@@ -949,6 +949,7 @@ namespace CommStudio.Ui
         public void Shutdown()
         {
             _closing = true;
+            FramePane.Detach();
             try { _sendTimer.Stop(); } catch { }
             try { _listTimer.Stop(); } catch { }
             try { _rxMergeTimer.Stop(); } catch { }

@@ -15,14 +15,19 @@ namespace CommStudio.Ui
         public FrameView()
         {
             InitializeComponent();
-            AppState.TemplatesChanged += delegate { Dispatcher.BeginInvoke((Action)RefreshTemplates); };
+            AppState.TemplatesChanged += TemplatesChanged;
         }
+
+        private void TemplatesChanged(object sender, EventArgs e) { Dispatcher.BeginInvoke((Action)RefreshTemplates); }
 
         public void Attach(SessionView parent)
         {
             _parent = parent;
             parent.DataArrived += OnData;
         }
+
+        /// <summary>会话关闭时退订全局的模板变更事件，让本控件可被回收。</summary>
+        public void Detach() { AppState.TemplatesChanged -= TemplatesChanged; }
 
         public void Apply(SessionConfig cfg) { RefreshTemplates(); }
         public void Collect(SessionConfig cfg) { }
