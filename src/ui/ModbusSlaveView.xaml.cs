@@ -25,6 +25,8 @@ namespace CommStudio.Ui
         public ModbusSlaveStore LocalStore { get { return local; } }
 
         public void Attach(SessionView parent) { this.parent = parent; }
+        /// <summary>会话关闭时退订全局共享数据区的日志，让本面板可被回收。</summary>
+        public void Detach() { AppState.SharedSlave.OnLog -= AppendLog; }
 
         public void Apply(SessionConfig cfg)
         {

@@ -950,6 +950,7 @@ namespace CommStudio.Ui
         {
             _closing = true;
             FramePane.Detach();
+            MbSlave.Detach();
             try { _sendTimer.Stop(); } catch { }
             try { _listTimer.Stop(); } catch { }
             try { _rxMergeTimer.Stop(); } catch { }
