@@ -102,7 +102,7 @@ namespace CommStudio.Tests
                 link.Open();
                 // 设备拔出：虚拟串口对的另一端消失，读线程应报错并关闭串口
                 socat.Kill(); socat.WaitForExit(2000);
-                for (int i = 0; i < 100 && log.Count < 2; i++) Thread.Sleep(30);
+                for (int i = 0; i < 100 && (log.Count < 2 || link.IsOpen); i++) Thread.Sleep(30);
                 Assert.Contains(log, e => e.IsError && e.Message.StartsWith("串口读取失败"));
                 Assert.False(link.IsOpen);
             }
